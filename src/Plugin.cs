@@ -184,7 +184,7 @@ namespace ScarfaceAudio
         private void OnDestroy()
         {
             if (active == this) active = null;
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(Id);
             // Each AudioEvent holds exactly the one clip created in LoadClip.
             foreach (AudioEvent e in sounds)
                 if (e != null) Destroy(e.Clips[0]);
