@@ -62,7 +62,7 @@ namespace ScarfaceAudio
         }
     }
 
-    [BepInPlugin("local.scarface.m16audio", "Scarface M16 Audio", "1.2.0")]
+    [BepInPlugin(Id, "Scarface M16 Audio", "1.2.0")]
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string Id = "local.scarface.m16audio";
@@ -134,8 +134,7 @@ namespace ScarfaceAudio
         public static IEnumerable<CodeInstruction> InsertAudio(IEnumerable<CodeInstruction> instructions)
         {
             var code = new List<CodeInstruction>(instructions);
-            Type typeFieldInfo = typeof(FVRFirearmAudioSet);
-            FieldInfo field = AccessTools.Field(typeFieldInfo, "Shots_Main");
+            FieldInfo field = AccessTools.Field(typeof(FVRFirearmAudioSet), "Shots_Main");
             int index = -1;
             for (int i = 0; i + 2 < code.Count; i++) {
                 if (code[i].opcode != OpCodes.Ldfld || !field.Equals(code[i].operand)) continue;
