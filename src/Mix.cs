@@ -72,9 +72,9 @@ namespace ScarfaceAudio
             int frames = Routing.Frames(index);
             bool dry = index == Routing.Dry;
             // Non-dry clips use only 4224 direct frames; later samples use 0 for this layer.
-            float[] dirty = Load(name, dry ? frames : 4224);
-            float[] room0 = dry ? null : Load(name + "Room", frames);
-            float[] detail0 = dry ? null : Load(name + "Detail", 9360);
+            float[] direct = Load(name, dry ? frames : 4224);
+            float[] roomLayer = dry ? null : Load(name + "Room", frames);
+            float[] detailLayer = dry ? null : Load(name + "Detail", 9360);
             float[] air = dry ? null : Load(name + "Air", frames);
             // A NaN setting falls back to the default value.
             room = Clamp(room, 1f, 1f);
@@ -90,21 +90,21 @@ namespace ScarfaceAudio
                 result[zone] = new float[frames];
                 for (int i = 0; i < frames; i++) {
                     float ms = i / 48f;
-                    float x = (i < dirty.Length ? dirty[i] : 0f) * gain;
-                    float water, feed;
+                    float x = (i < direct.Length ? direct[i] : 0f) * gain;
+                    float ceiling, scale;
                     if (!dry) {
-                        if (i < detail0.Length) x += detail0[i] * detailLevel;
+                        if (i < detailLayer.Length) x += detailLayer[i] * detailLevel;
                         // Indoors the room layer stays at full level; in Open it starts at .56 and
                         // eases to .23 between 78 and 228 ms.
                         float tail = 1f - open * (.44f + .33f * Step((ms - 78f) / 150f));
-                        x += room * (tail * room0[i] + open * air[i]);
+                        x += room * (tail * roomLayer[i] + open * air[i]);
                     }
                     // The limiter ceiling steps down from .65 to .08 over 22–210 ms.
-                    water = .65f - .19f * Step((ms - 22f)/25f) - .175f * Step((ms - 47f)/23f)
+                    ceiling = .65f - .19f * Step((ms - 22f)/25f) - .175f * Step((ms - 47f)/23f)
                         - .135f * Step((ms - 74f)/56f) - .07f * Step((ms - 145f)/65f);
                     // The output scale rises from .9 to 1.0 between 105 and 186 ms.
-                    feed = .9f + .1f * Step((ms - 105f)/81f);
-                    result[zone][i] = feed * Limit(x, water);
+                    scale = .9f + .1f * Step((ms - 105f)/81f);
+                    result[zone][i] = scale * Limit(x, ceiling);
                 }
             }
             return result;
