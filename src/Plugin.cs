@@ -118,7 +118,7 @@ namespace ScarfaceAudio
             audio.SetLengthRange();
             return audio;
         }
-        private Zone At(FVRFireArm source)
+        private Zone ZoneAt(FVRFireArm source)
         {
             // Any failure falls back to the indoor mix and is logged only once.
             try { return Mix.EnvironmentFor(SM.GetSoundEnvironment(source.transform.position)); }
@@ -171,7 +171,7 @@ namespace ScarfaceAudio
                 }
                 // The cached AudioEvent is shared, so its volume and pitch are overwritten on each
                 // call.
-                AudioEvent replacement = p.sounds[(int)p.At(source), sequence.Index(Time.unscaledTime, p.dry.Value)];
+                AudioEvent replacement = p.sounds[(int)p.ZoneAt(source), sequence.Index(Time.unscaledTime, p.dry.Value)];
                 float requested = p.gain.Value;
                 // Example: original volume 0.8 with Gain 1.5 is clamped to 1.25, giving 1.0. A NaN
                 // gain counts as 1.
